@@ -304,15 +304,17 @@ namespace MultiThreadedSearch
 
 
         /// <summary>
-        /// Argument order is file, pattern, thread count, delta. A count that fails to parse leaves
-        /// 0.
+        /// Argument order is file, pattern, thread count, delta. A thread count that fails to parse,
+        /// or is below 1, runs one thread.
         /// </summary>
         static void Main(string[] args)
         {
             Console.WriteLine("Hello World!");
             pattern = args[1];
-            filePath = Environment.CurrentDirectory + "/" + args[0];
+            filePath = Path.Combine(Environment.CurrentDirectory, args[0]);
             Int32.TryParse(args[2], out numofThreads);
+            if (numofThreads < 1)
+                numofThreads = 1;
 
             Int32.TryParse(args[3], out delta);
 
