@@ -122,10 +122,10 @@ namespace MultiThreadedSearch
             if (flag_notFound == false)
                 Console.WriteLine("Not Found");
 
-            deletDeltaFiles();
+            deleteDeltaFiles();
         }
 
-        private static void deletDeltaFiles()
+        private static void deleteDeltaFiles()
         {
             for (int i = 0; i < delta + 1; i++)
             {
