@@ -162,7 +162,7 @@ namespace MultiThreadedSearch
             long[] arr_charPerLine = new long[pattern.Length + 1];
 
 
-            Stream readerFileStream = new FileStream(reader.GetFileStream(), FileMode.Open, FileAccess.Read, FileShare.Read);
+            Stream readerFileStream = new FileStream(reader.GetFilePath(), FileMode.Open, FileAccess.Read, FileShare.Read);
 
             using (sr = new StreamReader(readerFileStream))
             {
@@ -364,7 +364,7 @@ namespace MultiThreadedSearch
                 return lowerBound_line == upperBound_line;
             }
 
-            public string GetFileStream()
+            public string GetFilePath()
             {
                 return filepath;
             }
