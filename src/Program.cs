@@ -19,7 +19,7 @@ namespace MultiThreadedSearch
         static long lg_CharCounterInFile;
         static Dictionary<long, long> charsPerLine_dict;
 
-        static bool flag_notFound = false;
+        static bool flag_found = false;
         static void createDeltaFiles()
         {
             // One writer per interleaved file. With delta = 2, characters 0, 3, 6, … go to
@@ -119,7 +119,7 @@ namespace MultiThreadedSearch
 
             // The flag is only ever set to true by any thread, so after all joins it shows whether
             // any match printed.
-            if (flag_notFound == false)
+            if (flag_found == false)
                 Console.WriteLine("Not Found");
 
             deleteDeltaFiles();
@@ -214,7 +214,7 @@ namespace MultiThreadedSearch
 
                             if (j == pattern.Length)
                             {
-                                flag_notFound = true;
+                                flag_found = true;
 
                                 Console.WriteLine("[" + arr_char[0] + "," + arr_charPerLine[0] + "]");
                                 // After a full match, the positions of the kept border prefix,
