@@ -146,12 +146,12 @@ namespace MultiThreadedSearch
             int i = 0;
             int j = 0;
 
-            long tempCounter = 0;
+            long lineIndex = 0;
 
-            // tempCounterpos is the position in the whole file, '\r' excluded, of the next
+            // charPosition is the position in the whole file, '\r' excluded, of the next
             // character read. This file's first character is startIndex, and each later one is
             // delta + 1 further on.
-            long tempCounterpos = reader.startIndex;
+            long charPosition = reader.startIndex;
 
             bool flag_boundsAchieved = false;
 
@@ -178,18 +178,18 @@ namespace MultiThreadedSearch
                     {
 
 
-                        // Moves tempCounter to the line holding global position tempCounterpos:
+                        // Moves lineIndex to the line holding global position charPosition:
                         // the first line whose cumulative end count is above it. The Count check
                         // stops it past the last line.
-                        while (tempCounterpos >= charsPerLine_dict.GetValueOrDefault(tempCounter) && tempCounter < charsPerLine_dict.Count)
+                        while (charPosition >= charsPerLine_dict.GetValueOrDefault(lineIndex) && lineIndex < charsPerLine_dict.Count)
                         {
-                            tempCounter++;
+                            lineIndex++;
                         }
 
                         if (!(i < count))
                             break;
 
-                        if (tempCounterpos == charsPerLine_dict.GetValueOrDefault(tempCounter) && charArray[i] == '\n')
+                        if (charPosition == charsPerLine_dict.GetValueOrDefault(lineIndex) && charArray[i] == '\n')
                             reader.lowerIncrement(delta + 1);
 
                         if (!(i < count))
@@ -201,16 +201,16 @@ namespace MultiThreadedSearch
                         if (pattern[j] == charArray[i])
                         {
                
-                            arr_char[j] = tempCounter;
+                            arr_char[j] = lineIndex;
                             // Column is the position minus the end count of the previous line. For
                             // line 0 the key -1 is absent, so the default 0 makes the column the
                             // raw position.
-                            arr_charPerLine[j] = tempCounterpos - charsPerLine_dict.GetValueOrDefault(tempCounter - 1);
+                            arr_charPerLine[j] = charPosition - charsPerLine_dict.GetValueOrDefault(lineIndex - 1);
 
                             j++;
                             i++;
 
-                            tempCounterpos += delta + 1;
+                            charPosition += delta + 1;
 
                             if (j == pattern.Length)
                             {
@@ -247,7 +247,7 @@ namespace MultiThreadedSearch
                             if (j < 0)
                             {
                                 i++;
-                                tempCounterpos += delta + 1;
+                                charPosition += delta + 1;
                                 j++;
                             }
                             if (flag_boundsAchieved == true && j == 0)
