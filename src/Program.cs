@@ -158,8 +158,8 @@ namespace MultiThreadedSearch
             StreamReader sr;
 
 
-            long[] arr_char = new long[pattern.Length + 1];
-            long[] arr_charPerLine = new long[pattern.Length + 1];
+            long[] arr_line = new long[pattern.Length + 1];
+            long[] arr_column = new long[pattern.Length + 1];
 
 
             Stream readerFileStream = new FileStream(reader.GetFilePath(), FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -201,11 +201,11 @@ namespace MultiThreadedSearch
                         if (pattern[j] == charArray[i])
                         {
                
-                            arr_char[j] = lineIndex;
+                            arr_line[j] = lineIndex;
                             // Column is the position minus the end count of the previous line. For
                             // line 0 the key -1 is absent, so the default 0 makes the column the
                             // raw position.
-                            arr_charPerLine[j] = charPosition - charsPerLine_dict.GetValueOrDefault(lineIndex - 1);
+                            arr_column[j] = charPosition - charsPerLine_dict.GetValueOrDefault(lineIndex - 1);
 
                             j++;
                             i++;
@@ -216,14 +216,14 @@ namespace MultiThreadedSearch
                             {
                                 flag_found = true;
 
-                                Console.WriteLine("[" + arr_char[0] + "," + arr_charPerLine[0] + "]");
+                                Console.WriteLine("[" + arr_line[0] + "," + arr_column[0] + "]");
                                 // After a full match, the positions of the kept border prefix,
                                 // T[j] long, move to the front so later matches that overlap this
                                 // one report their own start.
                                 for (int k = 0; k < T[j]; k++)
                                 {
-                                    arr_char[k] = arr_char[j - T[j] + k];
-                                    arr_charPerLine[k] = arr_charPerLine[j - T[j] + k];
+                                    arr_line[k] = arr_line[j - T[j] + k];
+                                    arr_column[k] = arr_column[j - T[j] + k];
                                 }
 
                                 // T[pattern.Length] is the longest proper border of the pattern,
@@ -236,8 +236,8 @@ namespace MultiThreadedSearch
                         {
                             for (int k = 0; k < T[j]; k++)
                             {
-                                arr_char[k] = arr_char[j - T[j] + k];
-                                arr_charPerLine[k] = arr_charPerLine[j - T[j] + k];
+                                arr_line[k] = arr_line[j - T[j] + k];
+                                arr_column[k] = arr_column[j - T[j] + k];
                             }
 
                             j = T[j];
