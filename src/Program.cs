@@ -162,9 +162,7 @@ namespace MultiThreadedSearch
             long[] arr_column = new long[pattern.Length + 1];
 
 
-            Stream readerFileStream = new FileStream(reader.GetFilePath(), FileMode.Open, FileAccess.Read, FileShare.Read);
-
-            using (sr = new StreamReader(readerFileStream))
+            using (sr = new StreamReader(new FileStream(reader.GetFilePath(), FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
 
                 char[] charArray = new char[1024];
